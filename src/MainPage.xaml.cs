@@ -15,8 +15,6 @@ using Windows.Management.Deployment;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using Windows.System;
-using Windows.System.Power;
-using Windows.System.Profile;
 using Windows.UI.Core;
 using Windows.UI.ViewManagement;
 using Windows.UI.Xaml;
@@ -348,7 +346,7 @@ namespace Papa
                 }
                 if (ok)
                 {
-                    await PerformSoftwareUpdate(string.Concat(updates.Path, @"\", file_name));
+                    await PerformSoftwareUpdate(Path.Combine(updates.Path, file_name));
                 }
             }
             catch (Exception exc)
@@ -687,7 +685,7 @@ namespace Papa
                         }
                         num_processed++;
                         var manager = new Windows.Management.Deployment.PackageManager();
-                        var pf = new Uri(folder.Path + @"\" + f.Name);
+                        var pf = new Uri(Path.Combine(folder.Path, f.Name));
                         Log.Info($"Adding package {f.Name}");
                         Outputter(this, string.Format(Aapp.Translate("Installing {0} with dependencies:"), f.Name) + "\n\t" + string.Join("\n\t", uris.Select((u) => { return u.Segments.LastOrDefault(); })));
                         using (var source = new CancellationTokenSource())
