@@ -55,7 +55,7 @@ namespace Windows
                 case "resume": CoreApplication.Resume(); break;
                 case "launch": Application.Current.OnLaunched(new LaunchActivatedEventArgs(text)); break;
                 case "screen": Console.Write(Screen()); break;
-                default: Console.WriteLine($"{command} {text}: nothing on the screen takes that"); break;
+                default: Console.WriteLine($"{command} {text}".Trim() + ": nothing on the screen takes that"); break;
             }
         }
 

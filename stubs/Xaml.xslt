@@ -4,6 +4,7 @@
   <xsl:output method="text"/>
   <xsl:param name="file"/>
   <xsl:template match="/*[@x:Class]">
+#pragma warning disable CS0649 // the x:Name fields are set by Application.LoadComponent
 namespace <xsl:value-of select="substring-before(@x:Class, '.')"/>
 {
     partial class <xsl:value-of select="substring-after(@x:Class, '.')"/>
