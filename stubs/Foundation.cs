@@ -15,7 +15,7 @@ namespace Windows.Foundation
     public interface IAsyncOperation<TResult> : IAsyncInfo { }
     public interface IAsyncOperationWithProgress<TResult, TProgress> : IAsyncInfo { }
     public delegate void TypedEventHandler<TSender, TResult>(TSender sender, TResult args);
-    public struct Size { public Size(double width, double height) { Width = width; Height = height; } public double Width, Height; }
+    public struct Size { public Size(double width, double height) { } }
 }
 
 namespace System.Runtime.InteropServices.WindowsRuntime

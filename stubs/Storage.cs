@@ -19,7 +19,6 @@ namespace Windows.Storage
     {
         string Name { get; }
         string Path { get; }
-        DateTimeOffset DateCreated { get; }
         IAsyncAction DeleteAsync(StorageDeleteOption option);
     }
 
@@ -44,7 +43,6 @@ namespace Windows.Storage
         internal StorageFolder(string path) => Path = path;
         public string Name => global::System.IO.Path.GetFileName(Path);
         public string Path { get; }
-        public DateTimeOffset DateCreated => Directory.GetCreationTime(Path);
         public IAsyncAction DeleteAsync(StorageDeleteOption option) => AsyncInfo.Run(token => Task.Run(() => Directory.Delete(Path, true)));
 
         internal static IAsyncOperation<T> Run<T>(Func<T> work) => AsyncInfo.Run(token => Task.Run(work, token));

@@ -208,7 +208,7 @@ namespace Windows.UI.Xaml.Controls
         {
             var page = (Page)Activator.CreateInstance(sourcePageType);
             Content = page;
-            page.OnNavigatedTo(new NavigationEventArgs { Parameter = parameter });
+            page.OnNavigatedTo(new NavigationEventArgs());
             Dispatcher.Post(page.OnLoaded);
             return true;
         }
@@ -337,10 +337,7 @@ namespace Windows.UI.Xaml.Media
 
 namespace Windows.UI.Xaml.Navigation
 {
-    public class NavigationEventArgs
-    {
-        public object Parameter { get; internal set; }
-    }
+    public class NavigationEventArgs { }
 }
 
 namespace Windows.UI.Xaml.Automation.Peers
