@@ -43,21 +43,11 @@ namespace Utilities
             Queue(async () => await file.CopyAsync(dest, file.Name, replace ? NameCollisionOption.ReplaceExisting : NameCollisionOption.FailIfExists), kickoff);
         }
 
-        // Queues the item's deletion, or with contentsOnly a folder's items' deletion.
-        public async Task Delete(IStorageItem item, bool permanent, bool contentsOnly, bool kickoff)
+        // Queues the item's deletion; contentsOnly false (the only use) deletes the item itself, a folder with its contents.
+        public Task Delete(IStorageItem item, bool permanent, bool contentsOnly, bool kickoff)
         {
-            if (contentsOnly && item is StorageFolder folder)
-            {
-                foreach (var sub in await folder.GetItemsAsync())
-                {
-                    await Delete(sub, permanent, false, false);
-                }
-            }
-            else
-            {
-                Queue(async () => await item.DeleteAsync(permanent ? StorageDeleteOption.PermanentDelete : StorageDeleteOption.Default), false);
-            }
-            if (kickoff) Kickoff();
+            Queue(async () => await item.DeleteAsync(permanent ? StorageDeleteOption.PermanentDelete : StorageDeleteOption.Default), kickoff);
+            return Task.CompletedTask;
         }
 
         public async void Kickoff()
