@@ -83,6 +83,7 @@ namespace Papa
                 {
                     if (!btns.TryGetValue(dlg.Name, out b))
                     {
+                        dlg.ApplyTemplate();
                         b = (FindNamedChild(dlg, "PrimaryButton") as Button, FindNamedChild(dlg, "SecondaryButton") as Button, FindNamedChild(dlg, "CloseButton") as Button);
                         btns.Add(dlg.Name, b);
                     }
@@ -705,9 +706,13 @@ namespace Papa
                                     Outputter(this, "\n" + Aapp.Translate("Install succeeded"));
                                 }
                             }
-                            catch
+                            catch (OperationCanceledException)
                             {
                                 Outputter(this, Aapp.Translate("Install timed out, but may have succeeded."));
+                            }
+                            catch (Exception exc)
+                            {
+                                Outputter(this, String.Format(Aapp.Translate("Failed to install. {0} - {1}"), exc.Message, exc.HResult));
                             }
                         }
                     }

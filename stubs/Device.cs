@@ -88,28 +88,21 @@ namespace Windows.Management.Deployment
             Directory.GetFiles(Host.Device("Packages"), "*.xml").Select(file => Package.FromManifest(XDocument.Load(file))).ToList();
 
         // Reads each package's identity from the manifest inside it, then registers the dependencies and the package,
-        // each replacing the registered package of its name.
+        // each replacing the registered package of its name. A package that can't be read ends the operation with its error.
         public IAsyncOperationWithProgress<DeploymentResult, DeploymentProgress> AddPackageAsync(Uri packageUri, IEnumerable<Uri> dependencyPackageUris, DeploymentOptions deploymentOptions) =>
             AsyncInfo.Run<DeploymentResult, DeploymentProgress>((token, progress) => Task.Run(() =>
             {
-                try
+                progress.Report(new DeploymentProgress { state = DeploymentProgressState.Queued });
+                var manifests = dependencyPackageUris.Append(packageUri).Select(uri => ReadManifest(uri.LocalPath)).ToList();
+                foreach (var (manifest, done) in manifests.Select((manifest, i) => (manifest, i + 1)))
                 {
-                    progress.Report(new DeploymentProgress { state = DeploymentProgressState.Queued });
-                    var manifests = dependencyPackageUris.Append(packageUri).Select(uri => ReadManifest(uri.LocalPath)).ToList();
-                    foreach (var (manifest, done) in manifests.Select((manifest, i) => (manifest, i + 1)))
-                    {
-                        var package = Package.FromManifest(manifest);
-                        foreach (var old in FindPackages().Where(p => p.Id.Name == package.Id.Name)) File.Delete(Registered(old.Id.FullName));
-                        manifest.Save(Registered(package.Id.FullName) + ".tmp");
-                        File.Move(Registered(package.Id.FullName) + ".tmp", Registered(package.Id.FullName), true);
-                        progress.Report(new DeploymentProgress { state = DeploymentProgressState.Processing, percentage = (uint)(done * 100 / manifests.Count) });
-                    }
-                    return new DeploymentResult { IsRegistered = true };
+                    var package = Package.FromManifest(manifest);
+                    foreach (var old in FindPackages().Where(p => p.Id.Name == package.Id.Name)) File.Delete(Registered(old.Id.FullName));
+                    manifest.Save(Registered(package.Id.FullName) + ".tmp");
+                    File.Move(Registered(package.Id.FullName) + ".tmp", Registered(package.Id.FullName), true);
+                    progress.Report(new DeploymentProgress { state = DeploymentProgressState.Processing, percentage = (uint)(done * 100 / manifests.Count) });
                 }
-                catch (Exception e)
-                {
-                    return new DeploymentResult { ErrorText = e.Message, ExtendedErrorCode = e };
-                }
+                return new DeploymentResult { IsRegistered = true };
             }, token));
 
         public IAsyncOperationWithProgress<DeploymentResult, DeploymentProgress> RemovePackageAsync(string packageFullName) =>

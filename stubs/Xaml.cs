@@ -256,6 +256,7 @@ namespace Windows.UI.Xaml.Controls
         internal static ContentDialog Open;
         readonly Button primary = new() { Name = "PrimaryButton" }, secondary = new() { Name = "SecondaryButton" }, close = new() { Name = "CloseButton" };
         TaskCompletionSource<ContentDialogResult> result;
+        bool templated;
         public object Title { get; set; }
         public string PrimaryButtonText { get; set; } = "";
         public string SecondaryButtonText { get; set; } = "";
@@ -272,6 +273,7 @@ namespace Windows.UI.Xaml.Controls
         {
             if (Open != null) throw new InvalidOperationException("Only a single ContentDialog can be open at any time.");
             (Open, FocusManager.Focused, result) = (this, null, new());
+            ApplyTemplate();
             (primary.Content, secondary.Content, close.Content) = (PrimaryButtonText, SecondaryButtonText, CloseButtonText);
             foreach (var button in new[] { primary, secondary, close })
                 button.Visibility = string.IsNullOrEmpty((string)button.Content) ? Visibility.Collapsed : Visibility.Visible;
@@ -282,13 +284,16 @@ namespace Windows.UI.Xaml.Controls
             });
         }
 
+        // The buttons are parts of the dialog's template: they are in the visual tree once it is applied.
+        public bool ApplyTemplate() => !templated && (templated = true);
+
         void Hide(ContentDialogResult pressed)
         {
             if (Open == this) (Open, FocusManager.Focused) = (null, null);
             result.TrySetResult(pressed);
         }
 
-        internal override IEnumerable<FrameworkElement> Kids => base.Kids.Concat([primary, secondary, close]);
+        internal override IEnumerable<FrameworkElement> Kids => templated ? base.Kids.Concat([primary, secondary, close]) : base.Kids;
         internal override string Shown => $"dialog: {Title}" + (Content is string text ? "\n" + text : "");
     }
 }
