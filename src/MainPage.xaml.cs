@@ -157,8 +157,7 @@ namespace Papa
                         {
                             var file = await KnownFolders.DocumentsLibrary.CreateFileAsync("Miz21Startup.txt", CreationCollisionOption.FailIfExists);
 
-                            var dt = System.DateTime.Now;
-                            var startup = dt.ToString("u");
+                            var startup = System.DateTime.Now.ToString("u");
 
                             if (startup.EndsWith("Z")) startup = startup.Remove(startup.Length - 1);
                             await FileIO.WriteTextAsync(file, startup);
@@ -381,7 +380,7 @@ namespace Papa
                 await Task.Delay(250);
                 try
                 {
-                    var file = await KnownFolders.DocumentsLibrary.GetFileAsync("create_miz21_backup.papa");
+                    await KnownFolders.DocumentsLibrary.GetFileAsync("create_miz21_backup.papa");
                 }
                 catch (FileNotFoundException)
                 {
@@ -396,7 +395,7 @@ namespace Papa
 
             try
             {
-                var folder = await KnownFolders.DocumentsLibrary.GetFolderAsync("LogBackup");
+                await KnownFolders.DocumentsLibrary.GetFolderAsync("LogBackup");
                 worked = true;
             }
             catch { worked = false; }
@@ -458,7 +457,7 @@ namespace Papa
                 try
                 {
                     var entries = await CurrentInstall.GetAppListEntriesAsync();
-                    var ok = await entries.First().LaunchAsync();
+                    await entries.First().LaunchAsync();
                     return; // we're done, see you on the other side
                 }
                 catch
