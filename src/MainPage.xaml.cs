@@ -331,8 +331,8 @@ namespace Papa
                 var file_name = (string)Installers.SelectedItem;
                 Log.Info($"Installing {file_name}");
                 // backup first
-                bool resolver = file_name.Contains("SystemUpdates") || file_name.Contains("Management") || file_name.Contains("Drivers") || CurrentInstall == null;
-                if (!resolver)
+                bool skip_backup = file_name.Contains("SystemUpdates") || file_name.Contains("Management") || file_name.Contains("Drivers") || CurrentInstall == null;
+                if (!skip_backup)
                 {
                     try
                     {
