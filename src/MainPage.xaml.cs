@@ -575,7 +575,7 @@ namespace Papa
                         options.StandardOutput = stream;
 
                         var exe = @"c:\windows\system32\ApplyUpdate.exe";
-                        Windows.System.ProcessLauncherResult exitCode = null;
+                        Windows.System.ProcessLauncherResult processResult = null;
                         using (var inStream = stream.GetInputStreamAt(0))
                         using (var reader = new DataReader(inStream))
                         {
@@ -613,7 +613,7 @@ namespace Papa
                                     }
                                     while (watcher.Status == Windows.Foundation.AsyncStatus.Started);
 
-                                    exitCode = await watcher;
+                                    processResult = await watcher;
                                     if (stream.Size > loadedLength)
                                     {
                                         var loadedNumBytes = await reader.LoadAsync((uint)(stream.Size - loadedLength));
@@ -624,7 +624,7 @@ namespace Papa
                                             Outputter(this, str);
                                         }
                                     }
-                                    Outputter(this, string.Format(Aapp.Translate("stage returned {0}."), exitCode.ExitCode));
+                                    Outputter(this, string.Format(Aapp.Translate("stage returned {0}."), processResult.ExitCode));
                                 }
                             }
 
@@ -652,7 +652,7 @@ namespace Papa
                                     }
                                     while (watcher.Status == Windows.Foundation.AsyncStatus.Started);
 
-                                    exitCode = await watcher;
+                                    processResult = await watcher;
                                     if (stream.Size > loadedLength)
                                     {
                                         var loadedNumBytes = await reader.LoadAsync((uint)(stream.Size - loadedLength));
@@ -663,7 +663,7 @@ namespace Papa
                                             Outputter(this, str);
                                         }
                                     }
-                                    Outputter(this, string.Format(Aapp.Translate("commit returned {0}."), exitCode.ExitCode));
+                                    Outputter(this, string.Format(Aapp.Translate("commit returned {0}."), processResult.ExitCode));
                                 }
                             }
                         }
